@@ -1,0 +1,6 @@
+using System.Diagnostics.CodeAnalysis;
+using UnityEngine;
+
+namespace SoftReferenceableAssets
+{
+}

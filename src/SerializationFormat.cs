@@ -1,0 +1,11 @@
+namespace SoftReferenceableAssets
+{
+    /// <summary>
+    /// Picked when writing. Reading detects the format from the file header.
+    /// </summary>
+    public enum SerializationFormat
+    {
+        Binary,
+        Text
+    }
+}

@@ -1,0 +1,7 @@
+using System.Diagnostics.CodeAnalysis;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace SoftReferenceableAssets
+{
+}

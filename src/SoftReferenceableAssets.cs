@@ -1,0 +1,8 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace SoftReferenceableAssets
+{
+}
