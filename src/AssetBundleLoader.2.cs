@@ -322,6 +322,16 @@ namespace SoftReferenceableAssets
 			return GetLoader(assetID).LoadStatus == LoadStatus.Loaded;
 		}
 
+		public T Get<T>(AssetID assetID) where T : UnityEngine.Object
+		{
+			if (!Initialized)
+			{
+				return null;
+			}
+
+			return GetLoader(assetID).Asset as T;
+		}
+
 		public string GetPath(AssetID assetID)
 		{
 			WaitForInitializationToComplete();
@@ -357,14 +367,14 @@ namespace SoftReferenceableAssets
 													Runtime.Loader.SwapLoad(assetID, m_loadedScenes.ToArray());
 													m_loadedScenes.Clear();
 													m_loadedScenes.Add(assetID);
-													SceneManager.LoadScene(GetScenePath(assetID), mode);
+													SceneManager.LoadScene(GetScenePath(assetID), (UnityEngine.SceneManagement.LoadSceneMode)mode);
 												});
 			}
 			else
 			{
 				Runtime.Loader.Load(assetID);
 				m_loadedScenes.Add(assetID);
-				SceneManager.LoadScene(GetScenePath(assetID), mode);
+				SceneManager.LoadScene(GetScenePath(assetID), (UnityEngine.SceneManagement.LoadSceneMode)mode);
 			}
 		}
 

@@ -45,7 +45,7 @@ namespace SoftReferenceableAssets
 
 		public static bool TryParse(string guidAsHex, out AssetID result)
 		{
-			if (!TryParse(guidAsHex, out var asArray))
+			if (!TryParse(guidAsHex, out uint[] asArray))
 			{
 				result = default;
 				return false;
@@ -84,7 +84,7 @@ namespace SoftReferenceableAssets
 
 		private static void ParseFromHex(string guidAsHex, out uint v3, out uint v2, out uint v1, out uint v0)
 		{
-			if (!TryParse(guidAsHex, out var asArray))
+			if (!TryParse(guidAsHex, out uint[] asArray))
 			{
 				v0 = 0;
 				v1 = 0;

@@ -45,9 +45,9 @@ namespace SoftReferenceableAssets {
                     // progress 0.6 gives 0.15.
                     return AssetBundleLoader.Instance.GetProgress(m_assetID) * 0.25f;
                 }
-                // Unity's progress is rescaled from 0..0.9 to fill the last three quarters; for
-                // example 0.45 gives 0.25 + 0.5 * 0.75 = 0.625.
-                return 0.25f + ((m_loadOperation.progress / 0.9f) * 0.75f);
+                // Unity's progress is rescaled from 0..0.9 to fill the last three quarters, and its
+                // final 1.0 is capped; for example 0.45 gives 0.25 + 0.5 * 0.75 = 0.625.
+                return 0.25f + (System.Math.Min(m_loadOperation.progress / 0.9f, 1f) * 0.75f);
             }
         }
 
