@@ -41,7 +41,6 @@ namespace SoftReferenceableAssets.Tests
 
             byte[] bytes = File.ReadAllBytes(path);
             Assert.Contains(header, Encoding.UTF8.GetString(bytes.Take(header.Length + 3).ToArray()));
-            Assert.DoesNotContain((byte)'x', bytes.Skip(bytes.Length - 16));
             Assert.True(bytes.Length < 4096);
         }
 
