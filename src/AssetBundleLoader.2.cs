@@ -98,6 +98,10 @@ namespace SoftReferenceableAssets
 
 			m_asyncInitWorker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
 			{
+				if (e.Error != null)
+				{
+					Debug.LogError($"{c_LogHeader} Setup failed: {e.Error}");
+				}
 				OnInitCompleted();
 			};
 
@@ -433,6 +437,7 @@ namespace SoftReferenceableAssets
 			// Set before replay so that the replayed calls run directly instead of queuing again.
 			Initialized = true;
 			m_asyncInitWorker = null;
+			m_asyncInitDoneEvent.Dispose();
 			m_asyncInitDoneEvent = null;
 			if (m_asyncInitCompletedOperations != null)
 			{

@@ -119,7 +119,7 @@ namespace SoftReferenceableAssets
                 writer.WriteLine(c_ManifestHeader + " - Text");
                 writer.WriteLine("version: " + c_SerializationFormatVersion.ToString());
                 writer.WriteLine("bundles directory: " + m_bundlesDirectory);
-                if (m_assetToLocationMap.Count > 0)
+                if (m_bundleDependenciesMap.Count > 0)
                 {
                     writer.WriteLine("bundle dependencies:");
                     foreach (KeyValuePair<string, string[]> pair in m_bundleDependenciesMap)
@@ -339,8 +339,8 @@ namespace SoftReferenceableAssets
                 {
                     line = reader.ReadLine();
                     // Each bundle's inner loop stops at the first line not starting with "  - ".
-                    // That line is either the next "- bundle:" entry or the asset section.
-                    while(line.StartsWith("- bundle:"))
+                    // That line is the next "- bundle:" entry, the asset section or the end of file.
+                    while(!string.IsNullOrEmpty(line) && line.StartsWith("- bundle:"))
                     {
                         string bundleName = line.Substring(line.IndexOf(":") + 1).Trim();
                         line = reader.ReadLine();

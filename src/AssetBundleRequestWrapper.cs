@@ -16,8 +16,9 @@ namespace SoftReferenceableAssets {
         public override void WaitForCompletion() {
             Stopwatch stopwatch = Stopwatch.StartNew();
             // Polls instead of blocking, giving up after c_MaxBlockTime; for example a request
-            // still empty after 5 seconds stops waiting and sets the shared timeout flag.
-            while (Asset == null) {
+            // still pending after 5 seconds stops waiting and sets the shared timeout flag. A
+            // finished request that found no asset ends the wait at once.
+            while (Asset == null && m_operation.isDone == false) {
                 if (stopwatch.Elapsed.TotalSeconds > c_MaxBlockTime) {
                     s_loadingTimedOut = true;
                     break;

@@ -162,14 +162,14 @@ namespace SoftReferenceableAssets {
             // Stop any loading operations.
             if (m_assetLoadOperation != null) {
                 s_tickOnAsyncOperationComplete = false; // A bit hacky, but do not want to call completion event if aborting
-                // The handler is cleared so the forced completion does not report success for an
-                // aborted load.
-                m_assetLoadOperation.SetCompletedHandler(null);
+                // The forced completion runs the handler, which clears the request and, as the
+                // load is no longer wanted, reports no success.
                 m_assetLoadOperation.WaitForCompletion();
 
                 s_tickOnAsyncOperationComplete = true;
             }
             m_asset = null;
+            m_bundlesToLoad = 0;
 
             // Unsubscribe this assetLoader from all bundleLoaders.
             int[] bundleLoaderIndices = AssetBundleLoader.Instance.m_bundleLoaders[m_bundleLoaderIndex].BundleLoaderIndices;
@@ -214,16 +214,17 @@ namespace SoftReferenceableAssets {
         }
 
         internal void OnBundleLoadCompleted(ref BundleLoader bundleLoader, LoadResult result) {
-            // A failed bundle sets the counter to -1 so the decrement below leaves it negative and
-            // the asset load proceeds without waiting for the others.
+            // A failed bundle fails the asset load and sets the counter to -1, so the decrement
+            // below leaves it negative and the other bundles' notices start no asset load.
             if (result != LoadResult.Succeeded) {
                 m_bundlesToLoad = -1;
+                InvokeCallbacks(result);
             }
             
             m_bundlesToLoad -= 1;
 
-            if (m_bundlesToLoad > 0) {
-                // More bundles need to be loaded before asset is loaded.
+            if (m_bundlesToLoad != 0) {
+                // More bundles need to be loaded before asset is loaded, or one failed.
                 return;
             }
 
@@ -260,7 +261,7 @@ namespace SoftReferenceableAssets {
             m_assetLoadOperation = null;
 
             if (m_shouldBeLoaded) {
-                InvokeCallbacks(LoadResult.Succeeded);
+                InvokeCallbacks(m_asset != null ? LoadResult.Succeeded : LoadResult.Failed);
             } else {
                 // An unload requested during the load is applied now, unless a synchronous wait is
                 // already handling it.
@@ -303,14 +304,14 @@ namespace SoftReferenceableAssets {
 
                         // Load the actual asset
                         AssetBundle bundle = AssetBundleLoader.Instance.m_bundleLoaders[m_bundleLoaderIndex].Bundle;
-                        if (bundle.isStreamedSceneAssetBundle == false) {
+                        if (bundle != null && bundle.isStreamedSceneAssetBundle == false) {
                             m_asset = bundle.LoadAsset(m_assetPathInBundle);
                         }
                     }
                 }
 
-                // LoadStatus property will now reflect that it is loaded.
-                InvokeCallbacks(LoadResult.Succeeded);
+                // LoadStatus property will now reflect whether it is loaded.
+                InvokeCallbacks(LoadStatus == LoadStatus.Loaded ? LoadResult.Succeeded : LoadResult.Failed);
             } else {
                 InvokeCallbacks(LoadResult.Aborted);
 
@@ -322,6 +323,7 @@ namespace SoftReferenceableAssets {
                     s_tickOnAsyncOperationComplete = true;
                 }
                 m_asset = null;
+                m_bundlesToLoad = 0;
 
                 int[] bundleLoaderIndices = AssetBundleLoader.Instance.m_bundleLoaders[m_bundleLoaderIndex].BundleLoaderIndices;
                 for (int i = 0; i < bundleLoaderIndices.Length; i++) {

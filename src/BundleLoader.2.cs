@@ -118,7 +118,8 @@ namespace SoftReferenceableAssets {
             }
             else if (m_asyncLoadRequest != null) {
                 s_tickOnAsyncOperationComplete = false; // A bit hacky, but do not want to call completion event if aborting
-                m_asyncLoadRequest.SetCompletedHandler(null);
+                // The forced completion runs the handler, which sets the bundle and clears the
+                // request.
                 m_asyncLoadRequest.WaitForCompletion();
 
                 s_tickOnAsyncOperationComplete = true;
@@ -183,7 +184,7 @@ namespace SoftReferenceableAssets {
                 // Loads from disk on this thread; reached when nothing is loaded or pending, or
                 // right after an unload finished.
                 m_bundle = AssetBundle.LoadFromFile(m_bundlePath);
-                InvokeCallbacks(LoadResult.Succeeded);
+                InvokeCallbacks(m_bundle != null ? LoadResult.Succeeded : LoadResult.Failed);
             } else {
                 // Wait for unload in progress to finish if currently reloading.
                 if (m_asyncUnloadOperation != null) {
@@ -273,7 +274,7 @@ namespace SoftReferenceableAssets {
             m_asyncLoadRequest = null;
 
             if (m_shouldBeLoaded) {
-                InvokeCallbacks(LoadResult.Succeeded);
+                InvokeCallbacks(m_bundle != null ? LoadResult.Succeeded : LoadResult.Failed);
             } else {
                 // A load that finished after an unload request continues straight on to unloading,
                 // unless a synchronous wait is handling it.

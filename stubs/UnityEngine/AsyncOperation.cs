@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine, which does not run here: its async operations. An operation
-// completes once, in a later frame or at once when forced, and raises completed then.
+// completes once, in a later frame or at once when forced, and raises completed in a frame.
 using System;
 
 namespace UnityEngine
@@ -7,19 +7,20 @@ namespace UnityEngine
     public class AsyncOperation
     {
         private Action<AsyncOperation> m_completed;
+        private bool m_raised;
 
         public bool isDone { get; private set; }
         public float progress { get; protected set; }
         public bool allowSceneActivation { get; set; } = true;
 
         /// <summary>
-        /// A handler added after completion runs at once.
+        /// A handler added after completed was raised runs at once.
         /// </summary>
         public event Action<AsyncOperation> completed
         {
             add
             {
-                if (isDone)
+                if (m_raised)
                 {
                     value(this);
                 }
@@ -45,7 +46,11 @@ namespace UnityEngine
             return true;
         }
 
-        internal void Complete()
+        /// <summary>
+        /// Does the work at once; reading a request's result forces this, and completed is still
+        /// raised in the operation's frame.
+        /// </summary>
+        internal void Finish()
         {
             if (isDone)
             {
@@ -54,6 +59,16 @@ namespace UnityEngine
             isDone = true;
             Execute();
             progress = 1f;
+        }
+
+        internal void Complete()
+        {
+            if (m_raised)
+            {
+                return;
+            }
+            Finish();
+            m_raised = true;
             Action<AsyncOperation> handlers = m_completed;
             m_completed = null;
             handlers?.Invoke(this);
@@ -78,7 +93,7 @@ namespace UnityEngine
         {
             get
             {
-                Complete();
+                Finish();
                 return m_assetBundle;
             }
         }
@@ -105,7 +120,7 @@ namespace UnityEngine
         {
             get
             {
-                Complete();
+                Finish();
                 return m_asset;
             }
         }

@@ -31,6 +31,8 @@ namespace SoftReferenceableAssets.Tests
             ["level1"] = (new string[0], new[] { "Assets/Scenes/Level1.unity" }),
             ["level2"] = (new string[0], new[] { "Assets/Scenes/Level2.unity" }),
             ["level3"] = (new string[0], new[] { "Assets/Scenes/Level3.unity" }),
+            ["lost"] = (new string[0], new[] { "Assets/Lost/Rock.prefab" }),
+            ["cellar"] = (new[] { "lost" }, new[] { "Assets/Cellar/Jar.prefab" }),
         };
 
         private static readonly Dictionary<string, AssetID> s_ids = new Dictionary<string, AssetID>();
@@ -55,6 +57,8 @@ namespace SoftReferenceableAssets.Tests
                 baseManifest.AddBundleDependencies(bundle.Key, bundle.Value.Dependencies);
             }
             baseManifest.SerializeToDisk(Path.Combine(buildDirectory, Shared.c_ManifestFileName), SerializationFormat.Binary);
+            // The manifest names a bundle whose file is missing, so loading it fails.
+            File.Delete(Path.Combine(buildDirectory, Shared.c_BundlesSubfolder, "lost"));
 
             AssetBundleManifest extendedManifest = new AssetBundleManifest(Shared.c_BundlesSubfolder);
             WriteBundle(extendedManifest, Path.Combine(buildDirectory, Shared.c_BundlesSubfolder), "extra", new[] { "Assets/Extra/Statue.prefab" });

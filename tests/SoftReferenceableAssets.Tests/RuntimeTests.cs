@@ -79,6 +79,50 @@ namespace SoftReferenceableAssets.Tests
         }
 
         [Fact]
+        public void LoadAsync_ReportsFailure_ForAnAssetItsBundleDoesNotHold()
+        {
+            SoftReference<GameObject> ghost = Ref<GameObject>("Ghost.prefab");
+            LoadResult? waited = null, framed = null;
+
+            ghost.LoadAsync((id, result) => waited = result);
+            ghost.WaitForLoadToComplete();
+            Assert.Equal(LoadResult.Failed, waited);
+            ghost.LoadAsync((id, result) => framed = result);
+            RunFrames();
+            Assert.Equal(LoadResult.Failed, framed);
+
+            ghost.Release();
+            ghost.Release();
+            RunFrames();
+        }
+
+        [Fact]
+        public void LoadAsync_FailsWhenARequiredBundleFailsToLoad()
+        {
+            SoftReference<GameObject> jar = Ref<GameObject>("Jar.prefab");
+            SoftReference<GameObject> rock = Ref<GameObject>("Rock.prefab");
+            LoadResult? jarResult = null, rockResult = null;
+
+            CaptureErrors(() =>
+            {
+                jar.LoadAsync((id, result) => jarResult = result);
+                RunFrames();
+                rock.LoadAsync((id, result) => rockResult = result);
+                rock.WaitForLoadToComplete();
+            });
+
+            Assert.Equal(LoadResult.Failed, jarResult);
+            Assert.False(jar.IsLoading);
+            Assert.False(jar.IsLoaded);
+            Assert.Equal(LoadResult.Failed, rockResult);
+            Assert.False(rock.IsLoaded);
+            jar.Release();
+            rock.Release();
+            RunFrames();
+            Assert.DoesNotContain("cellar", LoadedBundles());
+        }
+
+        [Fact]
         public void WaitForLoadToComplete_FinishesABackgroundLoadAtOnce()
         {
             SoftReference<GameObject> statue = Ref<GameObject>("Statue.prefab");

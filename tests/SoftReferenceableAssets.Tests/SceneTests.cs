@@ -45,6 +45,27 @@ namespace SoftReferenceableAssets.Tests
         }
 
         [Fact]
+        public void LoadScene_SingleReleasesAnEarlierSceneWhoseBundleIsReloading_AndItLoadsAgainLater()
+        {
+            SoftReference<Object> level3 = Ref<Object>("Level3.unity");
+            LoadResult? reloaded = null;
+            SceneManager.LoadScene(s_level1);
+            RunFrames();
+            SceneManager.LoadScene(new SceneReference(level3.m_assetID), LoadSceneMode.Additive);
+            level3.Release();
+            level3.LoadAsync();
+            SceneManager.LoadScene(s_level2);
+            RunFrames();
+
+            level3.LoadAsync((id, result) => reloaded = result);
+            RunFrames();
+
+            Assert.Equal(LoadResult.Succeeded, reloaded);
+            level3.Release();
+            RunFrames();
+        }
+
+        [Fact]
         public void LoadSceneAsync_HoldsUntilActivationIsAllowed_ThenReplacesEarlierScenes()
         {
             SceneManager.LoadScene(s_level1);
