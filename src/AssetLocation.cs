@@ -1,6 +1,0 @@
-using System.Diagnostics.CodeAnalysis;
-using UnityEngine;
-
-namespace SoftReferenceableAssets
-{
-}

@@ -1,7 +1,0 @@
-using System.Diagnostics.CodeAnalysis;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-
-namespace SoftReferenceableAssets
-{
-}

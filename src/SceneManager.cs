@@ -1,6 +1,0 @@
-using UnityEngine;
-using UnityEngine.SceneManagement;
-
-namespace SoftReferenceableAssets
-{
-}
