@@ -441,12 +441,12 @@ namespace SoftReferenceableAssets
 			m_asyncInitDoneEvent = null;
 			if (m_asyncInitCompletedOperations != null)
 			{
-				List<AsyncAssetOperationDescriptor> comleted = m_asyncInitCompletedOperations;
+				List<AsyncAssetOperationDescriptor> completed = m_asyncInitCompletedOperations;
 				// Cleared before replay so that IsLoading stops counting the queue.
 				m_asyncInitCompletedOperations = null;
-				for (int i = 0; i < comleted.Count; i++)
+				for (int i = 0; i < completed.Count; i++)
 				{
-					AsyncAssetOperationDescriptor descriptor = comleted[i];
+					AsyncAssetOperationDescriptor descriptor = completed[i];
 					switch (descriptor.m_operationType)
 					{
 						case AsyncAssetOperationType.IncrementReferenceCounter:

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace SoftReferenceableAssets {
     internal abstract class AsyncOperationWrapper {
-        public delegate void BundleLoadedHandler(AsyncOperation request);
+        public delegate void CompletedHandler(AsyncOperation request);
 
         /// <summary>
         /// Longest time in seconds a synchronous wait may block before it gives up.
@@ -16,7 +16,7 @@ namespace SoftReferenceableAssets {
         protected static bool s_loadingTimedOut = false;
 
         protected readonly AsyncOperation m_operation;
-        private BundleLoadedHandler m_completedHandler;
+        private CompletedHandler m_completedHandler;
 
         protected bool m_hasInvoked;
 
@@ -37,7 +37,7 @@ namespace SoftReferenceableAssets {
         /// </summary>
         public abstract void WaitForCompletion();
         
-        public void SetCompletedHandler(BundleLoadedHandler handlerCallback) {
+        public void SetCompletedHandler(CompletedHandler handlerCallback) {
             // Invoke Handle directly if completed and necessary.
             if (m_hasInvoked) {
                 if (handlerCallback != null) {

@@ -13,7 +13,7 @@ namespace SoftReferenceableAssets
     public static class Runtime
     {
         // To support OnLoaded callbacks with the compatibility callback signature as static delegates.
-        private static Dictionary<AssetID, CompatibilityLoadedHandler> m_compatibilityCallbacks = new Dictionary<AssetID, CompatibilityLoadedHandler>();
+        private static Dictionary<AssetID, CompatibilityLoadedHandler> s_compatibilityCallbacks = new Dictionary<AssetID, CompatibilityLoadedHandler>();
 
         internal static IAssetLoader Loader
         {
@@ -75,24 +75,24 @@ namespace SoftReferenceableAssets
         public static void CompatibilityCallbackWhenLoaded(AssetID assetID, CompatibilityLoadedHandler callback)
         {
             CompatibilityLoadedHandler cache = null;
-            if(m_compatibilityCallbacks.TryGetValue(assetID, out CompatibilityLoadedHandler existingCallback))
+            if(s_compatibilityCallbacks.TryGetValue(assetID, out CompatibilityLoadedHandler existingCallback))
             {
                 cache += existingCallback;
             }
             cache += callback;
-            m_compatibilityCallbacks[assetID] = cache;
+            s_compatibilityCallbacks[assetID] = cache;
             Loader.CallbackWhenLoaded(assetID, OnLoaded);
         }
 
         private static void OnLoaded(AssetID assetID, LoadResult result)
         {
-            if(!m_compatibilityCallbacks.TryGetValue(assetID, out CompatibilityLoadedHandler callback))
+            if(!s_compatibilityCallbacks.TryGetValue(assetID, out CompatibilityLoadedHandler callback))
             {
                 return;
             }
             // Removed before invoking, so the first OnLoaded call runs all combined callbacks
             // exactly once and later calls for this asset return early.
-            m_compatibilityCallbacks.Remove(assetID);
+            s_compatibilityCallbacks.Remove(assetID);
 
             callback.Invoke(result);
         }
