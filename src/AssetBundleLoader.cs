@@ -491,11 +491,11 @@ namespace SoftReferenceableAssets
 			List<string> manifestPaths = new List<string>();
 			// The base manifest is always first, so its locations take priority over the extended
 			// and extra manifests.
-			manifestPaths.Add(Path.Combine(Shared.GetBuildDirectory(), "manifest"));
+			manifestPaths.Add(Path.Combine(Shared.GetBuildDirectory(), Shared.c_ManifestFileName));
 
 			if (allAssetsLoadable)
 			{
-				manifestPaths.Add(Path.Combine(Shared.GetBuildDirectory(), "manifest_extended"));
+				manifestPaths.Add(Path.Combine(Shared.GetBuildDirectory(), Shared.c_ManifestExtendedFileName));
 			}
 
 			if (extraManifestPaths != null)
