@@ -13,7 +13,7 @@ namespace SoftReferenceableAssets {
 
         public override void WaitForCompletion() {
             // Reading the bundle blocks until the request has finished, whether or not it loaded.
-            AssetBundle assetBundle = AssetBundle;
+            _ = AssetBundle;
             if (m_hasInvoked == false) {
                 // Unsubscribed first so Unity's own completed event cannot run the handler a
                 // second time.

@@ -57,7 +57,6 @@ namespace SoftReferenceableAssets {
                 // object is ever produced for it.
                 if (m_isScene) {
                     // Load Status of scene is loaded only when all bundles are loaded.
-                    BundleLoader bundleLoader = AssetBundleLoader.Instance.m_bundleLoaders[m_bundleLoaderIndex];
                     if (m_shouldBeLoaded) {
                         if (m_bundlesToLoad <= 0) {
                             return LoadStatus.Loaded;
@@ -103,7 +102,6 @@ namespace SoftReferenceableAssets {
                 }
 
                 if (m_isScene) {
-                    BundleLoader bundleLoader = AssetBundleLoader.Instance.m_bundleLoaders[m_bundleLoaderIndex];
                     if (m_totalBundles != 0) {
                         // For example, 3 of 4 bundles done gives (4 - 3 remaining... ) 1 done of 4
                         // only when one remains pending: (4 - 1) / 4 = 0.75.

@@ -132,9 +132,8 @@ namespace SoftReferenceableAssets
 
         public override bool Equals(object obj)
         {
-            if(obj is SoftReference<T>)
+            if(obj is SoftReference<T> other)
             {
-                SoftReference<T> other = (SoftReference<T>)obj;
                 return Equals(other);
             }
             return false;
