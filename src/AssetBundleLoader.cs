@@ -481,8 +481,8 @@ namespace SoftReferenceableAssets
 			GameObject go = new GameObject("AssetBundleLoaderUpdater");
 			UnityEngine.Object.DontDestroyOnLoad(go);
 			m_updaterObject = go.AddComponent<AssetBundleLoaderUpdater>();
-			// Runs on the main thread before the worker starts, presumably so that engine data is
-			// cached for the background thread.
+			// Runs on the main thread before the worker starts, so that engine data is cached for
+			// the background thread.
 			Shared.PrecacheRuntimeDataForMultithreading();
 		}
 

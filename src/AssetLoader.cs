@@ -103,8 +103,7 @@ namespace SoftReferenceableAssets {
 
                 if (m_isScene) {
                     if (m_totalBundles != 0) {
-                        // For example, 3 of 4 bundles done gives (4 - 3 remaining... ) 1 done of 4
-                        // only when one remains pending: (4 - 1) / 4 = 0.75.
+                        // For example, one of four bundles still pending gives (4 - 1) / 4 = 0.75.
                         return (float)(m_totalBundles - m_bundlesToLoad) / m_totalBundles;
                     } else {
                         return 0;

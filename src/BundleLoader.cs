@@ -301,7 +301,7 @@ namespace SoftReferenceableAssets {
         }
 
         private void InvokeCallbacks(LoadResult result) {
-            // Must clear before invoking as calling the callabacks, will resubscribe.
+            // Must clear before invoking, as the callbacks will resubscribe.
             int[] callbacksCopy = m_assetLoaderIndicesToNotifyWhenLoaded.ToArray();
             m_assetLoaderIndicesToNotifyWhenLoaded.Clear();
 
